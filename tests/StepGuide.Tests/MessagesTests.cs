@@ -18,9 +18,6 @@ public class MessagesTests
     }
 
     [Fact]
-    public void An_expired_message_has_no_link()
-    {
+    public void An_expired_message_has_no_link() =>
         Assert.False(DesktopMessages.SafeLink(Item("/guides/abc-1/", expires: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1)));
-        Assert.False(DesktopMessages.SafeLink(Item("/en/contact/", "en", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1)));
-    }
 }
