@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         _checkpoint.Tick += (_, _) => { try { _license.Checkpoint(); } catch (IOException) { } ShowLicense(); };
         _checkpoint.Start();
         _messages.Changed += ShowMessages;
-        Loaded += async (_, _) => await _messages.RefreshAsync();
+        Loaded += Refresh;
     }
 
     internal void RestoreActiveWindow()
