@@ -1,14 +1,10 @@
 namespace OpenSteps.App;
 
-using OpenSteps.Core;
 using OpenSteps.Capture;
 using System.Net.Http.Json;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows;
-using WinMedia = System.Windows.Media;
 
 static class Product
 {
