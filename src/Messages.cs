@@ -44,7 +44,7 @@ internal sealed class DesktopMessages
         try
         {
             using var r = await _http.PostAsJsonAsync("https://commerce.vendor.example/api/vendor-ops/messages/feed",
-                new { app = "stepguide", locale = _locale });
+                new { app = Product.Id, locale = _locale });
             using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
             if (!r.IsSuccessStatusCode || !doc.RootElement.GetProperty("ok").GetBoolean()) throw new IOException();
             var list = doc.RootElement.GetProperty("data").GetProperty("items").Deserialize<List<Announcement>>();
@@ -78,7 +78,7 @@ internal sealed class DesktopMessages
         if (!Items.Any(m => m.id == item.id && m.expires_at > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) return;
         if (kind == "read") MarkRead(item);
         try { using var r = await _http.PostAsJsonAsync("https://commerce.vendor.example/api/vendor-ops/messages/event",
-            new { app = "stepguide", id = item.id, kind, session = _session, locale = _locale }); } catch { }
+            new { app = Product.Id, id = item.id, kind, session = _session, locale = _locale }); } catch { }
     }
     /// <summary>
     /// A null locale takes the pattern branch. For example, "/guides/abc-1/" matches, but
