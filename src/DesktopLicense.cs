@@ -176,7 +176,7 @@ sealed class DesktopLicense
     public string Description => State switch
     {
         "activated" => App.Text("已激活 · v0.1.0 · 当前电脑永久使用", "Activated · v0.1.0 · Permanent access on this computer"),
-        "trial" => (App.Text("试用至 ", "Trial ends ")) + DateTimeOffset.FromUnixTimeMilliseconds(_claims.expires_at).ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
+        "trial" => App.Text("试用至 ", "Trial ends ") + DateTimeOffset.FromUnixTimeMilliseconds(_claims.expires_at).ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
         "expired" => App.Text("3 天试用已结束。激活后可继续录制，已有手册仍可编辑和导出。", "Your 3-day trial is over. Activate to keep recording. You can still edit and export saved guides."),
         "clock" => App.Text("电脑时间不准确，请校准后重新打开程序。", "Set your computer clock correctly, then reopen StepGuide."),
         "storage" => App.Text("授权信息未能保存，请检查磁盘空间后重试。", "Could not save the license. Check available disk space and retry."),
@@ -267,7 +267,7 @@ sealed class DesktopLicense
             if (!Allowed) throw new InvalidOperationException(Description);
         }
         catch (HttpRequestException) { throw new InvalidOperationException(App.Text("无法连接授权服务，请检查网络后重试。", "Could not reach the license service. Check your connection and try again.")); }
-        catch (Exception exception) when (exception is TaskCanceledException) { throw new InvalidOperationException(App.Text("连接超时，请检查网络后重试。", "The request timed out. Check your connection and try again.")); }
+        catch (TaskCanceledException) { throw new InvalidOperationException(App.Text("连接超时，请检查网络后重试。", "The request timed out. Check your connection and try again.")); }
         finally { Busy = false; }
     }
 }
